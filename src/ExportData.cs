@@ -781,6 +781,9 @@ namespace Opbill_Export
 
                     break;
             }
+            // Closing the connection also ends the last reader and gives the connection back to
+            // the pool.
+            myConn.Close();
         }
 
         private static void AddVisitParameters(MySqlCommand command, String[] visitItems)

@@ -59,6 +59,27 @@ namespace Opbill_Export.Tests
         }
     }
 
+    public class ConnectionTests
+    {
+        [Fact]
+        public void EachExportGivesItsConnectionBack()
+        {
+            // With a pool of one connection, the BILLDISP export can only connect once the BILLTRAN
+            // export has given its connection back.
+            String config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Opbill_Export.exe.config");
+            String shipped = File.ReadAllText(config);
+            try
+            {
+                File.WriteAllText(config, shipped.Replace("charset=utf8mb4", "charset=utf8mb4;max pool size=1;connection timeout=2"));
+                Export.Run("2", "999");
+            }
+            finally
+            {
+                File.WriteAllText(config, shipped);
+            }
+        }
+    }
+
     public class RuleTests
     {
         [Theory]
