@@ -284,8 +284,8 @@ namespace Opbill_Export
                     // appended, and the result is written out again. The closing tag must come
                     // last, which is why it is written only here and not in the first pass.
                     FileStream objFileStream = new FileStream(pathExportfile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                    StreamReader objStreamReader = new StreamReader((Stream)objFileStream);
-                    StreamWriter objStreamWriter = new StreamWriter((Stream)objFileStream);
+                    StreamReader objStreamReader = new StreamReader(objFileStream);
+                    StreamWriter objStreamWriter = new StreamWriter(objFileStream);
                     FileText = objStreamReader.ReadToEnd();
 
                     FileText += "<BillItems>";
@@ -528,8 +528,8 @@ namespace Opbill_Export
                     FileText = "";
 
                     objFileStream = new FileStream(pathExportfile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                    objStreamReader = new StreamReader((Stream)objFileStream);
-                    objStreamWriter = new StreamWriter((Stream)objFileStream);
+                    objStreamReader = new StreamReader(objFileStream);
+                    objStreamWriter = new StreamWriter(objFileStream);
                     FileText = objStreamReader.ReadToEnd();
 
                     FileText += "<DispensedItems>";
@@ -765,8 +765,8 @@ namespace Opbill_Export
                     FileText = "";
 
                     objFileStream = new FileStream(pathExportfile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                    objStreamReader = new StreamReader((Stream)objFileStream);
-                    objStreamWriter = new StreamWriter((Stream)objFileStream);
+                    objStreamReader = new StreamReader(objFileStream);
+                    objStreamWriter = new StreamWriter(objFileStream);
                     FileText = objStreamReader.ReadToEnd();
 
                     FileText += "<OPDx>";
